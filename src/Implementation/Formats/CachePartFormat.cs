@@ -134,6 +134,14 @@ namespace Selmevex.Core.Component.Caching.Implementation.Formats
             }
         }
 
+        /// <summary>
+        /// Save the document. The document always writes all of its variants, so the key is not used.
+        /// </summary>
+        public void SaveDocument(IDocument inDocument, IDataConnector inDataConnector, string inKeyName)
+        {
+            SaveDocument(inDocument, inDataConnector, (ProgressTracker)null);
+        }
+
         #region IFormat Members
 
         /// <summary>
