@@ -23,7 +23,6 @@ namespace CacheExample
                 Console.Error.WriteLine("usage: CacheExample <store folder>");
                 return 2;
             }
-            Directory.CreateDirectory(args[0]);
 
             ICacheManager cache = CoreCacheManager.Instance;
             cache.CacheMesh += (sender, e) =>

@@ -312,6 +312,22 @@ namespace Selmevex.Core.Component.Caching.Tests
         }
 
         [Fact]
+        public void VariantUnderAnEmptyKeyLeavesTheBrepVariantsInPlace()
+        {
+            ICacheManager cache = Cache();
+            ICachePartDocument part = Part(cache, "A");
+            part.SetBRepData("Solid", new byte[] { 10, 20, 30, 40, 50 });
+            part.SetBRepData("Solid/Simplified", new byte[] { 60, 70 });
+            part.SetMeshData("", null, new PartMesh());
+            Assert.True(cache.FlushCacheDocuments());
+
+            part = Part(cache, "A");
+
+            Assert.Equal(new byte[] { 10, 20, 30, 40, 50 }, part.GetBrepData("Solid"));
+            Assert.Equal(new byte[] { 60, 70 }, part.GetBrepData("Solid/Simplified"));
+        }
+
+        [Fact]
         public void ReadOnlyDocumentIsReleasedAndAChangedOneIsWrittenWithOldAndNewVariants()
         {
             ICacheManager cache = Cache();
@@ -332,6 +348,26 @@ namespace Selmevex.Core.Component.Caching.Tests
             ICachePartDocument again = Part(cache, "A");
             Assert.Equal(new byte[] { 1 }, again.GetBrepData("old"));
             Assert.Equal(new byte[] { 2 }, again.GetBrepData("new"));
+        }
+
+        [Fact]
+        public void DocumentAskedForAgainWhileItsWriteIsQueuedIsWrittenAgainByTheFlush()
+        {
+            ICacheManager cache = Cache();
+            ICachePartDocument arm = Part(cache, "Arm");
+            arm.SetBRepData("Solid", new byte[20000000]);
+            Part(cache, "Base").SetBRepData("Solid", new byte[] { 1 });
+            Assert.Same(arm, Part(cache, "Arm"));
+            Assert.True(SpinWait.SpinUntil(() => arm.DocumentState == ECacheDocumentState.PopulatedFull, 10000));
+            arm.SetBRepData("Solid/Simplified", new byte[] { 7, 7 });
+
+            bool flushed = false;
+            Thread flush = new Thread(() => flushed = cache.FlushCacheDocuments()) { IsBackground = true };
+            flush.Start();
+
+            Assert.True(flush.Join(20000));
+            Assert.True(flushed);
+            Assert.Equal(new byte[] { 7, 7 }, Part(cache, "Arm").GetBrepData("Solid/Simplified"));
         }
 
         [Fact]
@@ -371,6 +407,19 @@ namespace Selmevex.Core.Component.Caching.Tests
 
             Assert.False(File.Exists(Path.Combine(Store, "Third", "part")));
             Assert.Equal("Third", cache.GetCacheLocation());
+        }
+
+        [Fact]
+        public void StoreFolderThatDoesNotExistYetIsCreatedAndALocationInItIsDeleted()
+        {
+            string store = Path.Combine(Store, "NotYet");
+            ICacheManager cache = CoreCacheManager.Instance;
+
+            Assert.True(cache.SetCacheFileStore(store));
+            Assert.True(Directory.Exists(store));
+            Assert.True(cache.SetCacheLocation("Loc", false));
+            Assert.True(cache.DeleteCacheLocation("Loc"));
+            Assert.False(Directory.Exists(Path.Combine(store, "Loc")));
         }
 
         [Fact]

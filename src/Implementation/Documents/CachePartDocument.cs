@@ -667,11 +667,11 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
 
                                 //length of the length byte
                                 int lenByteLength = 0;
-                                while (keyLength != 0)
+                                do
                                 {
                                     keyLength = keyLength >> 7;
                                     lenByteLength++;
-                                }
+                                } while (keyLength != 0);
                                 byteCount += lenByteLength + 12;
                                 accumBrepSize += pCachedBrepDataMap[key].Length;
                             }
@@ -685,11 +685,11 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                                 byteCount += keyLength;
                                 //length of the length byte
                                 int lenByteLength = 0;
-                                while (keyLength != 0)
+                                do
                                 {
                                     keyLength = keyLength >> 7;
                                     lenByteLength++;
-                                }
+                                } while (keyLength != 0);
                                 byteCount += lenByteLength + 12;
                                 object mesh = pCachedMeshDataMap[key];
                                 if ( mesh != null )

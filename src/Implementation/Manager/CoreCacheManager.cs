@@ -334,12 +334,11 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
             // update cache mode
             CacheMode_ = ECacheMode.File;
 
-            // DirectoryInfo only checks the path; it does not create the folder. An invalid path
-            // returns false, but the mode stays File.
+            // An invalid path returns false, but the mode stays File.
             try
             {
                 // create Cache Store directory for this process
-                FileStorePath_ = new DirectoryInfo(inFileStoreName);
+                FileStorePath_ = Directory.CreateDirectory(inFileStoreName);
             }
             catch
             {
@@ -1609,8 +1608,9 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                     if ((CacheDocument.DocumentAccessMode == ECacheDocumentAccessMode.ReadWrite && (
                         CacheDocument.DocumentState == ECacheDocumentState.PopulatedFull ||
                         CacheDocument.DocumentState == ECacheDocumentState.Initial)) ||
-                        (CacheDocument.DocumentAccessMode == ECacheDocumentAccessMode.Write && 
-                         CacheDocument.DocumentState == ECacheDocumentState.Initial))
+                        (CacheDocument.DocumentAccessMode == ECacheDocumentAccessMode.Write && (
+                         CacheDocument.DocumentState == ECacheDocumentState.PopulatedFull ||
+                         CacheDocument.DocumentState == ECacheDocumentState.Initial)))
                     {
                         // trigger cache document event delegate handler
                         if (CacheDocument.DocumentAccessMode == ECacheDocumentAccessMode.Write)
