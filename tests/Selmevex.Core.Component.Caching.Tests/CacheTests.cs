@@ -119,14 +119,17 @@ namespace Selmevex.Core.Component.Caching.Tests
             PartMesh mesh = MakeMesh();
             Assert.True(part.SetMeshData("Fine/Tessellate", null, mesh));
             Assert.True(part.SetMeshData("Coarse/Tessellate", null, new PartMesh()));
+            Assert.True(part.SetMeshData("None/Tessellate", null, null));
             Assert.Same(mesh, part.GetMeshData("Fine/Tessellate"));
             Assert.True(part.DeleteMeshData("Coarse/Tessellate"));
-            Assert.Equal(1, part.GetMeshVariantCount());
+            Assert.Equal(2, part.GetMeshVariantCount());
             Assert.Equal(0, part.GetBRepVariantCount());
 
             Assert.True(cache.FlushCacheDocuments());
 
-            Assert.Equal(Describe(mesh), Describe((PartMesh)Part(cache, "A").GetMeshData("Fine/Tessellate")));
+            part = Part(cache, "A");
+            Assert.Equal(Describe(mesh), Describe((PartMesh)part.GetMeshData("Fine/Tessellate")));
+            Assert.Null(part.GetMeshData("None/Tessellate"));
         }
 
         [Fact]
@@ -368,6 +371,76 @@ namespace Selmevex.Core.Component.Caching.Tests
             Assert.True(flush.Join(20000));
             Assert.True(flushed);
             Assert.Equal(new byte[] { 7, 7 }, Part(cache, "Arm").GetBrepData("Solid/Simplified"));
+        }
+
+        [Fact]
+        public void FlushEndsAndReturnsFalseWhenADocumentAskedForIsNeitherReadNorWritten()
+        {
+            ICacheManager cache = Cache();
+            ICachePartDocument untouched = Part(cache, "Untouched");
+            Part(cache, "A").SetBRepData("b", new byte[] { 1 });
+
+            bool flushed = true;
+            Thread flush = new Thread(() => flushed = cache.FlushCacheDocuments()) { IsBackground = true };
+            flush.Start();
+
+            Assert.True(flush.Join(20000));
+            Assert.False(flushed);
+            Assert.True(File.Exists(CacheFile("A")));
+            Assert.Same(untouched, Part(cache, "Untouched"));
+        }
+
+        [Fact]
+        public void ReadAfterAFlushWithAFailedWriteWaitsForItsOwnData()
+        {
+            ICacheManager cache = Cache();
+            byte[] blob = Enumerable.Range(0, 5000000).Select(i => (byte)i).ToArray();
+            Part(cache, "C").SetBRepData("b", blob);
+            Assert.True(cache.FlushCacheDocuments());
+            Directory.CreateDirectory(CacheFile("A"));
+            ICachePartDocument failed = Part(cache, "A");
+            ICachePartDocument big = Part(cache, "B");
+            failed.SetBRepData("b", new byte[] { 1 });
+            big.SetBRepData("b", new byte[20000000]);
+            Assert.False(cache.FlushCacheDocuments());
+            Assert.Equal(ECacheDocumentState.Error, failed.DocumentState);
+
+            Assert.Equal(blob, Part(cache, "C").GetBrepData("b"));
+        }
+
+        [Fact]
+        public void ClearWakesAReadDroppedFromTheQueueAndAbortsAWriteInProgress()
+        {
+            ICacheManager cache = Cache();
+            Part(cache, "A").SetBRepData("b", new byte[20000000]);
+            Part(cache, "B").SetBRepData("b", new byte[] { 1 });
+            Assert.True(cache.FlushCacheDocuments());
+            ICachePartDocument a = Part(cache, "A");
+            ICachePartDocument b = Part(cache, "B");
+            Thread[] reads = new[] { a, b }.Select(part => new Thread(() =>
+            {
+                try { part.GetBrepData("b"); } catch (Exception) { }
+            }) { IsBackground = true }).ToArray();
+            reads[0].Start();
+            Assert.True(SpinWait.SpinUntil(() => a.DocumentState == ECacheDocumentState.Reading, 10000));
+            reads[1].Start();
+            Assert.True(SpinWait.SpinUntil(() => b.DocumentState == ECacheDocumentState.QueuedForRead, 10000));
+
+            Assert.True(cache.ClearCacheDocuments(false));
+
+            Assert.True(reads[0].Join(20000));
+            Assert.True(reads[1].Join(20000));
+            ICachePartDocument written = Part(cache, "W");
+            written.SetBRepData("b", new byte[50000000]);
+            Thread flush = new Thread(() => cache.FlushCacheDocuments()) { IsBackground = true };
+            flush.Start();
+            Assert.True(SpinWait.SpinUntil(() => written.DocumentState == ECacheDocumentState.Writing, 10000));
+            Thread.Sleep(10);
+
+            Assert.True(cache.ClearCacheDocuments(false));
+
+            Assert.True(flush.Join(20000));
+            Assert.Equal(ECacheDocumentState.Abort, written.DocumentState);
         }
 
         [Fact]

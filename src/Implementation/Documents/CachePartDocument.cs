@@ -114,13 +114,20 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
             }
             return true;
         }
+        private bool TryGetFromBrepDataCache(string key, out byte[] val)
+        {
+            lock ( pBrepCacheLock )
+            {
+                return pCachedBrepDataMap.TryGetValue( key, out val );
+            }
+        }
         /// <summary>
         /// Returns false when the key is absent, so callers can tell whether something was actually
         /// removed.
         /// </summary>
         private bool RemoveFromBrepDataCache(string key)
         {
-            if ( pCachedBrepDataMap != null && pCachedBrepDataMap.ContainsKey( key ) )
+            if ( pCachedBrepDataMap != null && TryGetFromBrepDataCache( key, out byte[] val ) )
             {
                 lock ( pBrepCacheLock )
                 {
@@ -238,7 +245,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                         inProcessKey = "Empty";
                     }
                     byte[] val;
-                    if ( ( pCachedBrepDataMap.TryGetValue( inProcessKey, out val ) ) == true )
+                    if ( ( TryGetFromBrepDataCache( inProcessKey, out val ) ) == true )
                     {
                         retVal = val;
                     }
@@ -251,7 +258,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                         if ( DocumentState == ECacheDocumentState.PopulatedFull )
                         {
                             byte[] temp;
-                            if ( ( pCachedBrepDataMap.TryGetValue( inProcessKey, out temp ) ) == true )
+                            if ( ( TryGetFromBrepDataCache( inProcessKey, out temp ) ) == true )
                             {
                                 retVal = temp;//returns the value corresponding to the key or null if not found
                             }
@@ -766,7 +773,8 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                             foreach ( string key in pCachedMeshDataMap.Keys )
                             {
                                 keyToOffsetMap.Add( key, currentVariantKeyOffset );
-                                int dataSize = (int)meshSizeMap[key];
+                                // a null mesh has no size and writes no bytes
+                                int dataSize = meshSizeMap.ContainsKey( key ) ? (int)meshSizeMap[key] : 0;
                                 keyToByteDataCount.Add( key, dataSize );
                                 currentVariantKeyOffset += dataSize; // Jump to the next offset
                             }

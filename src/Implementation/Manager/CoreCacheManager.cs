@@ -224,6 +224,12 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
         /// </summary>
         private readonly ResetEventMonitor cacheMonitor_ = new ResetEventMonitor();
 
+
+        /// <summary>
+        ///  Instance field for the completion of a cache read (reset monitor class).
+        /// </summary>
+        private readonly ResetEventMonitor readerMonitor_ = new ResetEventMonitor();
+
         #endregion Fields
 
         #region Constructors and destructors
@@ -385,7 +391,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
 
         /// <summary>
         /// Queues all cache documents for writing and waits until every document has been
-        /// written or has ended in an error state.
+        /// written, has ended in an error state or is not to be written.
         /// </summary>
         /// <returns>true if all cache documents were flushed, false if there is error</returns>
         public bool FlushCacheDocuments()
@@ -400,18 +406,22 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
             FlushQueuedCacheDocuments(true);
 
             StringCollection ProcessedKeys = new StringCollection();
-            // The loop ends only when every document left in DocMap_ is in the Error state.
-            // Documents leave the map once the writer stores them as Written. A document that
-            // reaches any other end state without leaving the map keeps this loop polling every 30
-            // ms.
+            // The loop ends when no document left in DocMap_ waits for a write: each one is in the
+            // Error state, or is neither queued for the flush nor being written (one that was
+            // never read or written, say). Documents leave the map once the writer stores them as
+            // Written.
             while(DocMap_.Count - ProcessedKeys.Count > 0)
             {
                 lock (DocMapLock_)
+                lock (DocFlushLock_)
                 {
-                    // add any keys that are terminal error states
+                    // add any keys that are terminal error states or that no write waits for
                     foreach (ICacheDocument CacheDocument in DocMap_.Values)
                     {
-                        if (CacheDocument.DocumentState == ECacheDocumentState.Error)
+                        if (CacheDocument.DocumentState == ECacheDocumentState.Error ||
+                            (CacheDocument.DocumentState != ECacheDocumentState.QueuedForWrite &&
+                             CacheDocument.DocumentState != ECacheDocumentState.Writing &&
+                             !DocFlush_.ContainsKey(CacheDocument.Id)))
                         {
                             if(!ProcessedKeys.Contains(CacheDocument.Id))
                                 ProcessedKeys.Add(CacheDocument.Id);
@@ -423,7 +433,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
             }
 
             // True only when every document has been written and removed. If even one document
-            // ended in Error, the result is false.
+            // ended in Error or could not be written, the result is false.
             return DocMap_.Count == 0;
         }
 
@@ -484,7 +494,9 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                         // cleared in the writer's finally block once the current item finishes or
                         // aborts. If the writer is already blocked in WaitOne, it has no item to
                         // abort, so the flag is cleared here; otherwise the next queued write
-                        // would abort straight away.
+                        // would abort straight away. A writer blocked on DocMapLock_ mid-write
+                        // still has its document Writing: it keeps the flag and aborts once it
+                        // takes the lock.
                         while (true)
                         {
                             if (!WriterExit_)
@@ -493,7 +505,8 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                             }
                             if (WriterThread.ThreadState == System.Threading.ThreadState.WaitSleepJoin)
                             {
-                                WriterExit_ = false;
+                                if (!DocMap_.Values.Any(Doc => Doc.DocumentState == ECacheDocumentState.Writing))
+                                    WriterExit_ = false;
                                 break;
                             }
                             Thread.Sleep(30);
@@ -899,6 +912,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                     }
 
                     // test if the document has been flush queued
+                    lock (DocFlushLock_)
                     if (CacheIsFlushed_ || (DocFlush_.Count > 0 && DocFlush_.ContainsKey(CacheThreadInfo.CacheDocument.Id)))
                     {
                         // update the flush queue container
@@ -988,6 +1002,9 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                         // update cache response
                         lock (DocMapLock_)
                         {
+                            // test if the cache was cleared while this document was written
+                            AbortWriterThread();
+
                             // test if this document has been requested for 
                             // read write since we queued write
                             if (inCacheDocument.IsActive)
@@ -1009,6 +1026,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                         }
 
                         // update cache map
+                        lock (DocFlushLock_)
                         if (DocFlush_ != null && DocFlush_.Count > 0)
                         {
                             // test if this document exists in secondary flush map
@@ -1030,13 +1048,13 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                         }
 
                         // test if the flush is complete
-                        if (CacheIsFlushed_ && DocMap_.Count == 0)
+                        if (CacheIsFlushed_)
                         {
-                            // Wakes the caller waiting in FlushQueuedCacheDocuments only when the
-                            // last pending flush document is written and the map is empty. For
-                            // example, with three documents queued, the third write empties
-                            // DocFlush_, which sets CacheIsFlushed_, and then the map count
-                            // reaches zero.
+                            // Wakes the caller waiting in FlushQueuedCacheDocuments when the last
+                            // pending flush document is written. For example, with three
+                            // documents queued, the third write empties DocFlush_, which sets
+                            // CacheIsFlushed_. Documents that stay in the map are left to the
+                            // wait in FlushCacheDocuments.
                             cacheMonitor_.Signal();
                             CacheIsFlushed_ = false;
                         }
@@ -1118,7 +1136,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                             }
                             // Without ResetAbort the reader thread would end after the catch
                             // block, and any later RetrieveRequestItem caller would then poll
-                            // forever in cacheMonitor_.WaitOne.
+                            // forever in readerMonitor_.WaitOne.
                             Thread.ResetAbort();
                         }
                         else
@@ -1140,7 +1158,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                         ReaderExit_ = false;
 
                         // signal cache
-                        cacheMonitor_.Signal();
+                        readerMonitor_.Signal();
                     }
                 }
                 else
@@ -1226,6 +1244,9 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                 // held; Monitor locks are re-entrant, so taking them again here does not block.
                 lock (ReaderLock_)
                 {
+                    // wake the caller waiting on a dropped read request
+                    if (ReaderQueue_.Count > 0)
+                        readerMonitor_.Signal();
                     ReaderQueue_.Clear();
                 }
                 ReaderQueueCnt = ReaderQueue_.Count;
@@ -1239,6 +1260,14 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                     WriterQueue_.Clear();
                 }
                 WriterQueueCnt = WriterQueue_.Count;
+
+                // wake the flush waiting on dropped write requests
+                lock (DocFlushLock_)
+                {
+                    if (DocFlush_.Count > 0)
+                        cacheMonitor_.Signal();
+                    DocFlush_.Clear();
+                }
             }
 
             // Both counts start at -1, so this is true only when both queues exist and end up
@@ -1289,7 +1318,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                 ReaderEvent.Set();
 
                 // wait for this read to complete
-                cacheMonitor_.WaitOne();
+                readerMonitor_.WaitOne();
             }            
         }
 
@@ -1769,6 +1798,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
 
                     // destroy the cache monitor object
                     cacheMonitor_.Dispose();
+                    readerMonitor_.Dispose();
                 }
 
                 // release the instance to the singleton
