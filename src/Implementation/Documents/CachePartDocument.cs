@@ -127,7 +127,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
         /// </summary>
         private bool RemoveFromBrepDataCache(string key)
         {
-            if ( pCachedBrepDataMap != null && TryGetFromBrepDataCache( key, out byte[] val ) )
+            if ( pCachedBrepDataMap != null && TryGetFromBrepDataCache( key, out _ ) )
             {
                 lock ( pBrepCacheLock )
                 {

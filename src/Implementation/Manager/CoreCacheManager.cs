@@ -1032,11 +1032,8 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                             // test if this document exists in secondary flush map
                             if(DocFlush_.ContainsKey(inCacheDocument.Id))
                             {
-                                lock (DocFlushLock_)
-                                {
-                                    // remove the cache document from queued for flush
-                                    DocFlush_.Remove(inCacheDocument.Id);
-                                }
+                                // remove the cache document from queued for flush
+                                DocFlush_.Remove(inCacheDocument.Id);
                             }
 
                             // test if we still have documents to flush
