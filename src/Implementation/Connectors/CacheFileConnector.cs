@@ -207,7 +207,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Connectors
                 LoggingDocument.Instance.Log(LoggingLevel.ERROR, "error", string.Format(CultureInfo.InvariantCulture, "Exception in CacheFileConnector.OpenWriteStream: {0}", e)); return false; }
 
             // After a successful constructor call DataStream is never null, so this returns true.
-            return DataStream != null ? true : false;
+            return DataStream != null;
         }
 
         /// <summary>
@@ -226,7 +226,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Connectors
                 //Logging exception details in Caching
                 LoggingDocument.Instance.Log(LoggingLevel.ERROR, "error", string.Format(CultureInfo.InvariantCulture, "Exception in CacheFileConnector.ReadStream: {0}", e)); return false; }
 
-            return DataStream != null ? true : false;
+            return DataStream != null;
         }
         
         /// <summary>

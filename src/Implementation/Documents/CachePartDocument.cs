@@ -874,7 +874,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
         {
             if ( pIsDisposed == false )
             {
-                return ( (inBlobData != null ) && (inProcessKeyName != null) && AddToCache( inProcessKeyName, ( object )inBlobData ) );
+                return ( (inBlobData != null ) && (inProcessKeyName != null) && AddToCache( inProcessKeyName, inBlobData ) );
             }
             throw ( new ObjectDisposedException( "CachePartDocument" ) );
         }
@@ -1038,7 +1038,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                     int faceCount = binReader.ReadInt32();
                     for (int i = 0; i < faceCount; ++i)
                     {
-                        int facePid = ( int )binReader.ReadInt32();
+                        int facePid = binReader.ReadInt32();
                         bool HasColorAttribute = binReader.ReadBoolean();
                         // The color is read here, after the bool and before the strip count, to
                         // match the write order.

@@ -371,8 +371,8 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
 
             // create the cache document
             ICachePartDocument PartCacheDocument = new CachePartDocument();
-            ((ICacheDocument)PartCacheDocument).DocumentState = ECacheDocumentState.Initial;
-            ((ICacheDocument)PartCacheDocument).Id = inKey;
+            PartCacheDocument.DocumentState = ECacheDocumentState.Initial;
+            PartCacheDocument.Id = inKey;
 
             // hook up the cache document notification delegate handler(s)
             PartCacheDocument.ReadDocumentFromCache += ReadFromCacheRequest;
@@ -1199,7 +1199,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                             // A null process key reads the whole document and marks it
                             // PopulatedFull. A process key reads only that part and marks it
                             // PopulatedPartial.
-                            inCacheWriter.RetrieveDocument((IDocument)inCacheDocument, (IDataConnector)CacheFileConnector);
+                            inCacheWriter.RetrieveDocument(inCacheDocument, CacheFileConnector);
                             inCacheDocument.DocumentState = ECacheDocumentState.PopulatedFull;
                         }
                         else
@@ -1580,7 +1580,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
             }
 
             // destroy the cache document
-            ((IDisposable)inCacheDocument).Dispose();
+            inCacheDocument.Dispose();
         }
 
 
