@@ -806,16 +806,16 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                                 foreach ( string key in pCachedBrepDataMap.Keys )
                                 {
                                     byte[] blob = pCachedBrepDataMap[key];
-                                    int num = 0;
+                                    int bytesWritten = 0;
                                     // Copies each blob in chunks of at most 4096 bytes. For
                                     // example, 10000 bytes go out as 4096, 4096 and 1808.
-                                    while (num < blob.Length)
+                                    while (bytesWritten < blob.Length)
                                     {
                                         const int blockSize = 4096;
-                                        int num2 = blob.Length - num;
-                                        int byteCountToReadPerCycle = (num2 < blockSize) ? num2 : blockSize;
-                                        fileWriter.Write( blob, num, byteCountToReadPerCycle );
-                                        num += byteCountToReadPerCycle;
+                                        int bytesLeft = blob.Length - bytesWritten;
+                                        int byteCountToWritePerCycle = (bytesLeft < blockSize) ? bytesLeft : blockSize;
+                                        fileWriter.Write( blob, bytesWritten, byteCountToWritePerCycle );
+                                        bytesWritten += byteCountToWritePerCycle;
                                     }
                                 }
                                 // Write to the stream, the cache variant data
@@ -831,14 +831,14 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                                         else
                                         {
                                             byte[] blob = ( byte[] )meshData;
-                                            int num = 0;
-                                            while (num < blob.Length)
+                                            int bytesWritten = 0;
+                                            while (bytesWritten < blob.Length)
                                             {
                                                 const int blockSize = 4096;
-                                                int num2 = blob.Length - num;
-                                                int byteCountToReadPerCycle = (num2 < blockSize) ? num2 : blockSize;
-                                                fileWriter.Write( blob, num, byteCountToReadPerCycle );
-                                                num += byteCountToReadPerCycle;
+                                                int bytesLeft = blob.Length - bytesWritten;
+                                                int byteCountToWritePerCycle = (bytesLeft < blockSize) ? bytesLeft : blockSize;
+                                                fileWriter.Write( blob, bytesWritten, byteCountToWritePerCycle );
+                                                bytesWritten += byteCountToWritePerCycle;
                                             }
                                         }
                                     }
@@ -1045,8 +1045,8 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                         TriStripFace face = new TriStripFace(new Color4f(binReader.ReadUInt32())) {HasColorAttribute = HasColorAttribute};
                         face.FacePid = facePid;
 
-                        int TripStripCount = binReader.ReadInt32();
-                        for (int j = 0; j < TripStripCount; ++j)
+                        int TriStripCount = binReader.ReadInt32();
+                        for (int j = 0; j < TriStripCount; ++j)
                         {
                             int vertexCount = binReader.ReadInt32();
                             TriStrip strip = new TriStrip();
@@ -1063,8 +1063,8 @@ namespace Selmevex.Core.Component.Caching.Implementation.Documents
                     {
                         var edge = new EdgeCurve();
                         edge.EdgePid = binReader.ReadInt32();
-                        int edgesCount = binReader.ReadInt32();
-                        for ( int j = 0; j < edgesCount; ++j )
+                        int edgeIndexCount = binReader.ReadInt32();
+                        for ( int j = 0; j < edgeIndexCount; ++j )
                         {
                            edge.EdgePositionIndices.Add( binReader.ReadInt32() );
                         }

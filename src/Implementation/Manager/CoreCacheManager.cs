@@ -978,10 +978,10 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
             if (inCacheDocument != null && CacheMode_ == ECacheMode.File && FileStorePath_ != null)
             {
                 // create the cache format object
-                ICacheFormat inCacheWriter = GetCacheFormat();
+                ICacheFormat CacheFormat = GetCacheFormat();
 
                 // test if we have a valid cache format object
-                if (inCacheWriter != null)
+                if (CacheFormat != null)
                 {
                     // Check whether the connector supports directory-based operations.
                     if (GetCacheConnector() is ICacheFileConnector CacheFileConnector)
@@ -996,7 +996,7 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                             AbortWriterThread();
 
                             // write the cache document to the cache file
-                            ((IFormat)inCacheWriter).SaveDocument(inCacheDocument, CacheFileConnector, null);
+                            ((IFormat)CacheFormat).SaveDocument(inCacheDocument, CacheFileConnector, null);
                         }
 
                         // update cache response
@@ -1179,10 +1179,10 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
             if (inCacheDocument != null && CacheMode_ == ECacheMode.File && FileStorePath_ != null)
             {
                 // create the cache format object
-                ICacheFormat inCacheWriter = GetCacheFormat();
+                ICacheFormat CacheFormat = GetCacheFormat();
 
                 // test if we have a valid cache format object
-                if (inCacheWriter != null)
+                if (CacheFormat != null)
                 {
                     // Check whether the connector supports directory-based operations.
                     if (GetCacheConnector() is ICacheFileConnector CacheFileConnector)
@@ -1199,12 +1199,12 @@ namespace Selmevex.Core.Component.Caching.Implementation.Manager
                             // A null process key reads the whole document and marks it
                             // PopulatedFull. A process key reads only that part and marks it
                             // PopulatedPartial.
-                            inCacheWriter.RetrieveDocument(inCacheDocument, CacheFileConnector);
+                            CacheFormat.RetrieveDocument(inCacheDocument, CacheFileConnector);
                             inCacheDocument.DocumentState = ECacheDocumentState.PopulatedFull;
                         }
                         else
                         {
-                            inCacheWriter.RetrieveDocument(inCacheDocument, CacheFileConnector, inProcessKey);
+                            CacheFormat.RetrieveDocument(inCacheDocument, CacheFileConnector, inProcessKey);
                             inCacheDocument.DocumentState = ECacheDocumentState.PopulatedPartial;
                         }
                     }
